@@ -15,9 +15,11 @@ namespace VideoReader {
 
 		/// <summary>
 		/// On Windows this sets the DLL search directory; on Unix it appends the path to
-		/// LD_LIBRARY_PATH, but only when the variable is already set and lacks the path.
+		/// LD_LIBRARY_PATH, but only when the variable is already set and lacks the path. Either
+		/// way FFmpeg's libraries are loaded from the path.
 		/// </summary>
 		public static void RegisterLibrariesSearchPath(string path) {
+			RootPath = path;
 			var OSPlatform = Environment.OSVersion.Platform;
 			switch (OSPlatform) {
 				case PlatformID.Win32S:
