@@ -2,10 +2,13 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using FFmpeg.AutoGen;
+using static FFmpeg.AutoGen.ffmpeg;
 using static VideoReader.Form1;
 
 namespace VideoReader {
@@ -177,6 +180,20 @@ namespace VideoReader {
 				}
 			}
 		}
+		/// <summary>
+		/// Writes video\&lt;timestamp&gt;.ts: the first block is the configuration, the rest are
+		/// frames; a queue with no frame writes no file.
+		/// </summary>
+		private void Save(Queue<byte[]> bufSave) {
+			if (bufSave.Count < 2) return;
+			try {
+				VideoReader.SaveVideo video = new VideoReader.SaveVideo(Path.Combine(Directory.GetCurrentDirectory(), "video", String.Format("{0:yyyyMMddHHmmss}.ts", DateTime.Now)), bufSave.Dequeue());
+				video.Write(bufSave);
+				video.Close();
+			} catch (Exception ex) {
+				Program.ErrWrite(ex);
+			}
+		}
 		public struct Fram {
 			public long num;
 			public long key;
@@ -318,6 +335,69 @@ namespace VideoReader {
 
 		long GetImgEndFrame = 0;
 		long GetImgEndKey = 0;
+		AVCodecContext* pCodecContext = null;
+		AVPacket* pPacket = null;
+		AVFrame* pFrame = null;
+		SwsContext* pConvertContext = null;
+		/// <summary>
+		/// Decodes frame num, replaying from its key frame unless it follows the last decoded
+		/// frame of the same key; null when the frame is not held or gives no picture.
+		/// </summary>
+		public Bitmap GetImg(long num) {
+			if (!frames.TryGetValue(num, out Fram fram)) return null;
+			if (!dec) {
+				codec = avcodec_find_decoder(AVCodecID.AV_CODEC_ID_H264);
+				pCodecContext = avcodec_alloc_context3(codec);
+				avcodec_open2(pCodecContext, codec, null);
+				pPacket = av_packet_alloc();
+				pFrame = av_frame_alloc();
+				dec = true;
+			}
+			bool got = false;
+			if (fram.key == GetImgEndKey && num == GetImgEndFrame + 1) got = DecodeFrame(fram.data);
+			else {
+				avcodec_flush_buffers(pCodecContext);
+				for (long n = fram.key; n <= num; n++)
+					if (frames.TryGetValue(n, out Fram f)) got = DecodeFrame(f.data);
+			}
+			GetImgEndFrame = num;
+			GetImgEndKey = fram.key;
+			if (!got) return null;
+
+			int width = pFrame->width;
+			int height = pFrame->height;
+			int size = av_image_get_buffer_size(AVPixelFormat.AV_PIX_FMT_BGR24, width, height, 4);
+			if (pConvertedFrameBufferEnd - pConvertedFrameBuffer < size) {
+				av_free(pConvertedFrameBuffer);
+				pConvertedFrameBuffer = (sbyte*)av_malloc((ulong)size);
+				pConvertedFrameBufferEnd = pConvertedFrameBuffer + size;
+			}
+			byte_ptrArray4 dstData = new byte_ptrArray4();
+			int_array4 dstLinesize = new int_array4();
+			av_image_fill_arrays(ref dstData, ref dstLinesize, (byte*)pConvertedFrameBuffer, AVPixelFormat.AV_PIX_FMT_BGR24, width, height, 4);
+			pConvertContext = sws_getCachedContext(pConvertContext, width, height, (AVPixelFormat)pFrame->format,
+				width, height, AVPixelFormat.AV_PIX_FMT_BGR24, SWS_BILINEAR, null, null, null);
+			sws_scale(pConvertContext, pFrame->data, pFrame->linesize, 0, height, dstData, dstLinesize);
+			Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+			BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+			Buffer.MemoryCopy(pConvertedFrameBuffer, (void*)bitmapData.Scan0, size, size);
+			bitmap.UnlockBits(bitmapData);
+			return bitmap;
+		}
+		private bool DecodeFrame(byte[] data) {
+			fixed (byte* p = data) {
+				pPacket->data = p;
+				pPacket->size = data.Length;
+				avcodec_send_packet(pCodecContext, pPacket);
+			}
+			return avcodec_receive_frame(pCodecContext, pFrame) == 0;
+		}
+		/// <summary>
+		/// Sends the queued frame lines to the log.
+		/// </summary>
+		public void WriteLog() {
+			while (outstr.TryDequeue(out string str)) Program.LogWrite("frame", str);
+		}
 
 		#endregion
 		byte[] configN = null;
