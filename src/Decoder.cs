@@ -87,6 +87,7 @@ namespace VideoReader {
 				save_video_flag = value;
 				if (save_video_flag && !startSaveVideo) {
 					startSaveVideo = true;
+					Directory.CreateDirectory("video");
 					saveVideo = new Thread(SaveVideo);
 					saveVideo.Start();
 				}
@@ -225,6 +226,7 @@ namespace VideoReader {
 					buf = new byte[] { 1 };
 				else buf = new byte[] { 0 };
 				save_buff.Enqueue(buf.Concat(fram.data).ToArray());
+				save.TryAdd(num, fram.data);
 			}
 			// Past 14400 queued blocks a flush runs on a new thread; the lock in savevideo
 			// serialises them.
@@ -242,6 +244,7 @@ namespace VideoReader {
 			if ((DateTime.Now - timeForFPS).TotalSeconds > 1) {
 				double fps = frameForFPS / (DateTime.Now - timeForFPS).TotalSeconds;
 				fpsAver.Enqueue(fps);
+				this.fps = (int)fps;
 				FPS = fpsAver.Average();
 				if (fpsAver.Count > 60) fpsAver.Dequeue();
 				frameForFPS = 0;

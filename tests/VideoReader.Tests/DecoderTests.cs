@@ -1,9 +1,13 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
+using FFmpeg.AutoGen;
 using Xunit;
+using static FFmpeg.AutoGen.ffmpeg;
 
 namespace VideoReader.Tests {
 	public class DecoderTests {
@@ -57,12 +61,85 @@ namespace VideoReader.Tests {
 			Assert.Null(decoder.GetImg(1000));
 		}
 
+		[Fact]
+		public void SavingWritesVsAndTsFilesOnClose() {
+			string dir = InTempDirectory();
+			Decoder decoder = new Decoder();
+			decoder.save_video = true;
+			Sample.AddTo(decoder);
+			decoder.Close();
+
+			using (BinaryReader reader = new BinaryReader(File.OpenRead(Directory.GetFiles(Path.Combine(dir, "video"), "*.vs").Single()))) {
+				Assert.Equal(0, reader.ReadByte());
+				Assert.Equal(Sample.Config, reader.ReadBytes(reader.ReadInt32()));
+				for (int num = 0; num < 90; num++) {
+					byte[] block = reader.ReadBytes(reader.ReadInt32());
+					Assert.Equal(num % 30 == 0 ? 1 : 0, block[0]);
+					Assert.Equal(Sample.Config.Concat(Sample.Frames[num]), block.Skip(1));
+				}
+				Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
+			}
+			Assert.Equal(90, Directory.GetFiles(Path.Combine(dir, "video"), "*.ts").Sum(file => ReadTs(file)));
+		}
+
+		[Fact]
+		public void SaveThreadWaitsForAMinuteOfFramesAtTheMeasuredRate() {
+			string dir = InTempDirectory();
+			Decoder decoder = new Decoder();
+			Sample.AddTo(decoder);
+			Thread.Sleep(1100);
+			Sample.AddTo(decoder);
+			decoder.save_video = true;
+			Sample.AddTo(decoder);
+			Thread.Sleep(1200);
+			Assert.Empty(Directory.GetFiles(Path.Combine(dir, "video"), "*.ts"));
+			decoder.Close();
+		}
+
+		[Fact]
+		public void NotSavingWritesNoTs() {
+			string dir = InTempDirectory();
+			Decoder decoder = new Decoder();
+			Sample.AddTo(decoder);
+			decoder.Close();
+			Assert.False(Directory.Exists(Path.Combine(dir, "video")) && Directory.GetFiles(Path.Combine(dir, "video"), "*.ts").Any());
+		}
+
+		static string InTempDirectory() {
+			string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			Directory.CreateDirectory(dir);
+			Directory.SetCurrentDirectory(dir);
+			return dir;
+		}
+
 		static byte[] Pixels(Bitmap bitmap) {
 			BitmapData data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
 			byte[] bytes = new byte[data.Stride * data.Height];
 			Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
 			bitmap.UnlockBits(data);
 			return bytes;
+		}
+
+		/// <summary>
+		/// Opens the file with FFmpeg, checks its one H.264 320x240 stream and counts its frames.
+		/// </summary>
+		static unsafe int ReadTs(string file) {
+			AVFormatContext* context = null;
+			Assert.Equal(0, avformat_open_input(&context, file, null, null));
+			avformat_find_stream_info(context, null);
+			AVCodecParameters* codecpar = context->streams[0]->codecpar;
+			Assert.Equal(AVCodecID.AV_CODEC_ID_H264, codecpar->codec_id);
+			Assert.Equal(320, codecpar->width);
+			Assert.Equal(240, codecpar->height);
+			int count = 0;
+			AVPacket* packet = av_packet_alloc();
+			while (av_read_frame(context, packet) >= 0) {
+				count++;
+				av_packet_unref(packet);
+			}
+			av_packet_free(&packet);
+			avformat_close_input(&context);
+			return count;
 		}
 	}
 }
