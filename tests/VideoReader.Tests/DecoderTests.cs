@@ -63,7 +63,7 @@ namespace VideoReader.Tests {
 
 		[Fact]
 		public void SavingWritesVsAndTsFilesOnClose() {
-			string dir = InTempDirectory();
+			string dir = Sample.InTempDirectory();
 			Decoder decoder = new Decoder();
 			decoder.save_video = true;
 			Sample.AddTo(decoder);
@@ -84,7 +84,7 @@ namespace VideoReader.Tests {
 
 		[Fact]
 		public void SaveThreadWaitsForAMinuteOfFramesAtTheMeasuredRate() {
-			string dir = InTempDirectory();
+			string dir = Sample.InTempDirectory();
 			Decoder decoder = new Decoder();
 			Sample.AddTo(decoder);
 			Thread.Sleep(1100);
@@ -98,18 +98,11 @@ namespace VideoReader.Tests {
 
 		[Fact]
 		public void NotSavingWritesNoTs() {
-			string dir = InTempDirectory();
+			string dir = Sample.InTempDirectory();
 			Decoder decoder = new Decoder();
 			Sample.AddTo(decoder);
 			decoder.Close();
 			Assert.False(Directory.Exists(Path.Combine(dir, "video")) && Directory.GetFiles(Path.Combine(dir, "video"), "*.ts").Any());
-		}
-
-		static string InTempDirectory() {
-			string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-			Directory.CreateDirectory(dir);
-			Directory.SetCurrentDirectory(dir);
-			return dir;
 		}
 
 		static byte[] Pixels(Bitmap bitmap) {

@@ -11,6 +11,7 @@ namespace VideoReader.Tests {
 	public class Form1Tests {
 		[Fact]
 		public void Form1ShowsThePictureReceivedFromTheServer() {
+			Sample.InTempDirectory();
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			Thread server = new Thread(() => {

@@ -24,5 +24,14 @@ namespace VideoReader.Tests {
 		public static void AddTo(Decoder decoder) {
 			foreach (byte[] packet in Packets()) decoder.AddFrameArray(packet);
 		}
+		/// <summary>
+		/// Logs and saved files go to a new working directory.
+		/// </summary>
+		public static string InTempDirectory() {
+			string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			Directory.CreateDirectory(dir);
+			Directory.SetCurrentDirectory(dir);
+			return dir;
+		}
 	}
 }
