@@ -35,5 +35,15 @@ namespace VideoReader.Tests {
 			}
 		}
 
+		[Fact]
+		public unsafe void LibfaadOpensAnAacLcStereoDecoder() {
+			IntPtr decoder = libfaad.NeAACDecOpen();
+			ulong samplerate = 0;
+			char channels = '\0';
+			Assert.Equal(0, libfaad.NeAACDecInit2(decoder, new byte[] { 0x12, 0x10 }, 2, &samplerate, &channels));
+			Assert.Equal(44100UL, samplerate);
+			Assert.Equal(2, channels);
+			libfaad.NeAACDecClose(decoder);
+		}
 	}
 }
