@@ -3,7 +3,7 @@
 set -e
 export DEBIAN_FRONTEND=noninteractive
 apt-get update
-apt-get install -y mono-complete libgdiplus xvfb xauth libfaad2 build-essential dpkg-dev pkg-config
+apt-get install -y mono-complete libgdiplus xvfb xauth libfaad2 build-essential
 
 # FFmpeg.AutoGen 7.1.1 binds FFmpeg 7.1 (libavcodec.so.61); Debian 12 has 5.1, so 7.1 is built
 # from Debian 13's source package, found through this machine's own Debian mirror.
