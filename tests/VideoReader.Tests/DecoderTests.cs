@@ -62,11 +62,16 @@ namespace VideoReader.Tests {
 		}
 
 		[Fact]
-		public void SavingWritesVsAndTsFilesOnClose() {
+		public void SavingWaitsForAMinuteOfFramesAtTheMeasuredRateAndWritesVsAndTsOnClose() {
 			string dir = Sample.InTempDirectory();
 			Decoder decoder = new Decoder();
+			Sample.AddTo(decoder);
+			Thread.Sleep(1100);
+			Sample.AddTo(decoder);
 			decoder.save_video = true;
 			Sample.AddTo(decoder);
+			Thread.Sleep(1200);
+			Assert.Empty(Directory.GetFiles(Path.Combine(dir, "video"), "*.ts"));
 			decoder.Close();
 
 			using (BinaryReader reader = new BinaryReader(File.OpenRead(Directory.GetFiles(Path.Combine(dir, "video"), "*.vs").Single()))) {
@@ -79,21 +84,7 @@ namespace VideoReader.Tests {
 				}
 				Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
 			}
-			Assert.Equal(90, Directory.GetFiles(Path.Combine(dir, "video"), "*.ts").Sum(file => ReadTs(file)));
-		}
-
-		[Fact]
-		public void SaveThreadWaitsForAMinuteOfFramesAtTheMeasuredRate() {
-			string dir = Sample.InTempDirectory();
-			Decoder decoder = new Decoder();
-			Sample.AddTo(decoder);
-			Thread.Sleep(1100);
-			Sample.AddTo(decoder);
-			decoder.save_video = true;
-			Sample.AddTo(decoder);
-			Thread.Sleep(1200);
-			Assert.Empty(Directory.GetFiles(Path.Combine(dir, "video"), "*.ts"));
-			decoder.Close();
+			Assert.Equal(90, ReadTs(Directory.GetFiles(Path.Combine(dir, "video"), "*.ts").Single()));
 		}
 
 		[Fact]
