@@ -143,6 +143,7 @@ namespace VideoReader {
 					e.Graphics.DrawImage(imageBox, new Rectangle(0, 0, this.Width, this.Height), cut.X, cut.Y, cut.Width, cut.Height, GraphicsUnit.Pixel);
 				else
 					e.Graphics.DrawImage(imageBox, new Rectangle(0, 0, this.Width, this.Height), cut.X, cut.Y, cut.Width, cut.Height, GraphicsUnit.Pixel);
+				imageBox.Dispose();
 			}
 			else base.OnPaintBackground(e);
 		}
