@@ -56,6 +56,7 @@ namespace VideoReader {
 			Application.ThreadException += Application_ThreadException;
 
 			Application.Run(new Form1());
+			GC.KeepAlive(mutex);
 
 		}
 
