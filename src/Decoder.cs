@@ -159,25 +159,26 @@ namespace VideoReader {
 		/// <summary>
 		/// Writes save_buff to video\&lt;timestamp&gt;.vs: one zero byte, then each block as an
 		/// int32 length followed by its bytes. Failures, including an existing file with the same
-		/// second, are swallowed.
+		/// second, go to the error log.
 		/// </summary>
 		private unsafe void savevideo() {
 			if (save_buff.Count == 0) return;
 			lock (block) {
 				string path = String.Format("{0}\\{1}\\", Directory.GetCurrentDirectory(), "video");
 				try {
-					FileStream f1 = new FileStream(String.Format("{0}{1:yyyyMMddHHmmss}.vs", path, DateTime.Now), FileMode.CreateNew);
-					f1.WriteByte(0);
-					BinaryWriter writer = new BinaryWriter(f1);
-					while (save_buff.TryDequeue(out byte[] mass)) {
-						writer.Write(mass.Count());
-						writer.Write(mass);
+					using (FileStream f1 = new FileStream(String.Format("{0}{1:yyyyMMddHHmmss}.vs", path, DateTime.Now), FileMode.CreateNew)) {
+						f1.WriteByte(0);
+						BinaryWriter writer = new BinaryWriter(f1);
+						while (save_buff.TryDequeue(out byte[] mass)) {
+							writer.Write(mass.Count());
+							writer.Write(mass);
+						}
+						writer.Flush();
+						writer.Close();
+						f1.Close();
 					}
-					writer.Flush();
-					writer.Close();
-					f1.Close();
-				} catch (Exception) {
-
+				} catch (Exception ex) {
+					Program.ErrWrite(ex);
 				}
 			}
 		}
@@ -189,8 +190,11 @@ namespace VideoReader {
 			if (bufSave.Count < 2) return;
 			try {
 				VideoReader.SaveVideo video = new VideoReader.SaveVideo(Path.Combine(Directory.GetCurrentDirectory(), "video", String.Format("{0:yyyyMMddHHmmss}.ts", DateTime.Now)), bufSave.Dequeue());
-				video.Write(bufSave);
-				video.Close();
+				try {
+					video.Write(bufSave);
+				} finally {
+					video.Close();
+				}
 			} catch (Exception ex) {
 				Program.ErrWrite(ex);
 			}

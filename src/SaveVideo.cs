@@ -38,9 +38,10 @@ namespace VideoReader {
 			while (frames.Count > 0) Write_Frame(frames.Dequeue(), number++);
 		}
 		public unsafe void Close() {
-			av_write_trailer(pFormatContext);
+			int ret = av_write_trailer(pFormatContext);
 			avio_closep(&pFormatContext->pb);
 			avformat_free_context(pFormatContext);
+			if (ret < 0) throw new ApplicationException("write trailer: " + ret);
 		}
 		/// <summary>
 		/// Copies the managed bytes to unmanaged memory for the packet and frees them right after
@@ -64,6 +65,7 @@ namespace VideoReader {
 			Marshal.FreeHGlobal(ptr);
 			// Deallocate resources.
 			av_packet_unref(pPacket);
+			if (ret < 0) throw new ApplicationException(String.Format("write frame {0}: {1}", number, ret));
 		}
 	}
 }

@@ -96,6 +96,30 @@ namespace VideoReader.Tests {
 			Assert.False(Directory.Exists(Path.Combine(dir, "video")) && Directory.GetFiles(Path.Combine(dir, "video"), "*.ts").Any());
 		}
 
+		[DllImport("libc")]
+		static extern int symlink(string target, string path);
+
+		[Fact]
+		public void SavingErrorsGoToTheErrorLog() {
+			string dir = Sample.InTempDirectory();
+			Decoder decoder = new Decoder();
+			decoder.save_video = true;
+			Sample.AddTo(decoder);
+			Directory.Delete(Path.Combine(dir, "video"), true);
+			decoder.Close();
+			Assert.Contains(".vs", File.ReadAllText(Path.Combine(dir, ".err")));
+
+			// A full disk: every .ts name of the next seconds points at /dev/full.
+			dir = Sample.InTempDirectory();
+			decoder = new Decoder();
+			decoder.save_video = true;
+			for (int s = -1; s < 10; s++)
+				symlink("/dev/full", Path.Combine(dir, "video", String.Format("{0:yyyyMMddHHmmss}.ts", DateTime.Now.AddSeconds(s))));
+			Sample.AddTo(decoder);
+			decoder.Close();
+			Assert.Contains("System.ApplicationException: write", File.ReadAllText(Path.Combine(dir, ".err")));
+		}
+
 		static byte[] Pixels(Bitmap bitmap) {
 			BitmapData data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
 			byte[] bytes = new byte[data.Stride * data.Height];
