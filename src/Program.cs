@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -83,8 +84,9 @@ namespace VideoReader {
 		public static string log_file = "";
 		/// <summary>
 		/// Files are named from log_file; while it is empty they are just .err and .log in the
-		/// working directory.
+		/// working directory. Calls from several threads write one at a time.
 		/// </summary>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public static void ErrWrite(Exception e) {
 			string exceptionMsg = e.ToString();
 			string file_err = String.Format("{0}.err", log_file);
