@@ -49,41 +49,41 @@ namespace VideoReader {
 		const string libPath = "libfaad2.dll";
 
 		//NeAACDecHandle AACAPI NeAACDecOpen(void);
-		[DllImport("libfaad2.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(libPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern IntPtr NeAACDecOpen();
 
 
 
 		//NeAACDecConfigurationPtr AACAPI NeAACDecGetCurrentConfiguration(NeAACDecHandle hDecoder);
-		[DllImport("libfaad2.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(libPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern IntPtr NeAACDecGetCurrentConfiguration(IntPtr hpDecoder);
 
 		//unsigned char AACAPI NeAACDecSetConfiguration(NeAACDecHandle hDecoder, NeAACDecConfigurationPtr config);
-		[DllImport("libfaad2.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(libPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern char NeAACDecSetConfiguration(IntPtr hpDecoder, IntPtr config);
 
 		//long AACAPI NeAACDecInit(NeAACDecHandle hDecoder, unsigned char *buffer, unsigned long buffer_size, unsigned long *samplerate, unsigned char *channels);
-		[DllImport("libfaad2.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(libPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern unsafe int NeAACDecInit(IntPtr hpDecoder, byte[] buffer, int buffer_size, ulong* samplerate, char* channels);
 
 		//char AACAPI NeAACDecInit2(NeAACDecHandle hDecoder, unsigned char *pBuffer,unsigned long SizeOfDecoderSpecificInfo,unsigned long *samplerate, unsigned char *channels);
-		[DllImport("libfaad2.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(libPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern unsafe char NeAACDecInit2(IntPtr hpDecoder, byte[] buffer, int SizeOfDecoderSpecificInfo, ulong* samplerate, char* channels);
 
 
 		//void* AACAPI NeAACDecDecode(NeAACDecHandle hDecoder, NeAACDecFrameInfo *hInfo, unsigned char *buffer, unsigned long buffer_size);
-		[DllImport("libfaad2.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(libPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern IntPtr NeAACDecDecode(IntPtr hpDecoder, out NeAACDecFrameInfo hInfo, byte[] buffer, int buffer_size);
 
 		//void AACAPI NeAACDecClose(NeAACDecHandle hDecoder);
-		[DllImport("libfaad2.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(libPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern void NeAACDecClose(IntPtr hpDecoder);
 
 		//char AACAPI *NeAACDecGetErrorMessage(unsigned char errcode);
-		[DllImport("libfaad2.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(libPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern unsafe char* NeAACDecGetErrorMessage(char errcode);
 
-		[DllImport("libfaad2.dll", CallingConvention = CallingConvention.Cdecl)]
+		[DllImport(libPath, CallingConvention = CallingConvention.Cdecl)]
 		public static extern char NeAACDecAudioSpecificConfig(IntPtr pBuffer, int buffer_size, IntPtr mp4ASC);
 		/// <summary>
 		/// Field order and sizes must match the native structure exactly, because it is read
