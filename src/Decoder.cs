@@ -12,10 +12,10 @@ using static FFmpeg.AutoGen.ffmpeg;
 using static VideoReader.Form1;
 
 namespace VideoReader {
+	/// <summary>
+	/// Buffers incoming frames by number, tracks frame rate and writes saved frames to disk.
+	/// </summary>
 	unsafe partial class Decoder {
-		/// <summary>
-		/// Buffers incoming frames by number, tracks frame rate and writes saved frames to disk.
-		/// </summary>
 		private AVCodec* codec = null;
 		public long min {
 			get {
